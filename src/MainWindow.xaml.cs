@@ -121,6 +121,7 @@ namespace SenSor_App
                     timer.Tick -= new EventHandler(end_able_Open_Server);
                     ListBox_ID.Items.Clear();//使得设备号重新开始
                     char aa = 'A';
+                    lock (htClient)
                     foreach (DictionaryEntry de1 in htClient) //验证是否有device为0的情况出现		
                     {
                         DataItem dataItemTemp = (DataItem)de1.Value;
@@ -189,6 +190,7 @@ namespace SenSor_App
          
             try
             {
+                lock (htClient)
                 foreach (DictionaryEntry de1 in htClient) //验证是否有device为0的情况出现		
                 {
                     DataItem dataItemTemp = (DataItem)de1.Value;
@@ -213,6 +215,7 @@ namespace SenSor_App
             try
             {       //重新排列数据，排序方式按照设备id递增方式
                     int j = 0;
+                    lock (htClient)
                     foreach (DictionaryEntry de1 in htClient) //验证是否有device为0的情况出现		
                     {
                         DataItem dataItemTemp = (DataItem)de1.Value;
@@ -222,6 +225,7 @@ namespace SenSor_App
 
                     for (int ii = 0, jj = 0; ii < j; ii++)
                     {
+                        lock (htClient)
                         foreach (DictionaryEntry de1 in htClient) //验证是否有device为0的情况出现		
                         {
                             DataItem dataItemTemp = (DataItem)de1.Value;
@@ -348,6 +352,7 @@ namespace SenSor_App
                 string clientPort = ((IPEndPoint)ClientSocket.RemoteEndPoint).Port.ToString();
                 string clientAddr = ClientSocket.RemoteEndPoint.ToString();
 
+                lock (htClient)
                 if (!htClient.ContainsKey(clientAddr))
                 {
                     DataItem dataItem = new DataItem(); //类内变量一定要实时分配,反复更新
@@ -585,10 +590,13 @@ namespace SenSor_App
                                     dataItemTemp.Longitude = dataItemCopy.Longitude;
                                     dataItemTemp.Latitude = dataItemCopy.Latitude;
 
+                                    lock (htClient)
+                                    {
                                     htClient.Remove(againKey);
                                     string removeDataString = againKey + "--" + dataItemTemp.intDeviceID;
 
                                     htClient[clientAddr] = dataItemTemp; //替换掉re connect 之前的内容
+                                    }
                                     string addDataString = clientAddr + "--" + dataItemTemp.intDeviceID;
 
                                 }
@@ -656,6 +664,7 @@ namespace SenSor_App
 
         private void UploadADdataByGroup()
         {
+            lock (htClient)
             foreach (DictionaryEntry de in htClient)
             {
                 DataItem dataItemTemp = (DataItem)de.Value;
@@ -858,6 +867,7 @@ namespace SenSor_App
        }// 将byte[4]转换为int类型
        private string checkIsHaveID(int id)
        {
+           lock (htClient)
            foreach (DictionaryEntry de in htClient)
            {
                DataItem dataItemTemp = (DataItem)de.Value;
@@ -890,6 +900,7 @@ namespace SenSor_App
         /// </summary>
         private void Ckeck_cap()
         {
+            lock (htClient)
             foreach (DictionaryEntry de in htClient)
             {
                 DataItem dataItemTemp = (DataItem)de.Value;
@@ -910,6 +921,7 @@ namespace SenSor_App
 
         private void Ckeck_cap_end()
         {
+            lock (htClient)
             foreach (DictionaryEntry de in htClient)
             {
                 DataItem dataItemTemp = (DataItem)de.Value;
@@ -931,6 +943,7 @@ namespace SenSor_App
        private int chek_cap_end()
        {
            int ii = 0;
+           lock (htClient)
            foreach (DictionaryEntry de in htClient)
            {
                DataItem dataItemTemp = (DataItem)de.Value;
@@ -945,6 +958,7 @@ namespace SenSor_App
        private int chek_sensor_sum()
        {
            int ii = 0;
+           lock (htClient)
            foreach (DictionaryEntry de in htClient)
            {
                DataItem dataItemTemp = (DataItem)de.Value;
@@ -1034,6 +1048,7 @@ namespace SenSor_App
             string[] close_str = new string[10];
 
             int chenck_key = 0;
+            lock (htClient)
             foreach (DictionaryEntry de in htClient)
             {
                 DataItem dataItemTemp = (DataItem)de.Value;
@@ -1051,6 +1066,7 @@ namespace SenSor_App
                 }
           
             }
+            lock (htClient)
             for (int i = 0; i < chenck_key; i++)
                htClient.Remove(close_str[i]);
 
@@ -1058,6 +1074,7 @@ namespace SenSor_App
             {
                 ListBox_ID.Items.Clear();//使得设备号重新开始
                 char aa = 'A';
+                lock (htClient)
                 foreach (DictionaryEntry de1 in htClient) //验证是否有device为0的情况出现		
                 {
                     DataItem dataItemTemp = (DataItem)de1.Value;
@@ -1073,6 +1090,7 @@ namespace SenSor_App
         {
             Byte cap_zhuangtai = 0;
             Byte ToServer_zhuangtai = 0;
+            lock (htClient)
             foreach (DictionaryEntry de1 in htClient) //验证是否有device为0的情况出现		
             {
                 DataItem dataItemTemp = (DataItem)de1.Value;
@@ -1109,6 +1127,7 @@ namespace SenSor_App
 
                   
                 
+            lock (htClient)
             foreach (DictionaryEntry de1 in htClient) //验证是否有device为0的情况出现		
                   {
                       ComboBoxItem now=new ComboBoxItem();
@@ -1133,6 +1152,7 @@ namespace SenSor_App
               timer.Stop();
               timer.Tick -= new EventHandler(check_ComboBox_left);
               
+              lock (htClient)
               foreach (DictionaryEntry de1 in htClient)
               {
                   DataItem dataItemTemp = (DataItem)de1.Value;
@@ -1174,6 +1194,7 @@ namespace SenSor_App
                   b = 100;
 
               c = 0;
+              lock (htClient)
               foreach (DictionaryEntry de1 in htClient)
               {
                   c++;
@@ -1206,6 +1227,7 @@ namespace SenSor_App
             timer.Tick -= new EventHandler(check_ComboBox);
 
             Byte checkcnt = 0;
+            lock (htClient)
             foreach (DictionaryEntry de1 in htClient)
             {
                 DataItem dataItemTemp = (DataItem)de1.Value;
@@ -1245,6 +1267,7 @@ namespace SenSor_App
                     ComboBox_left.IsEnabled = true;
                     ComboBox_right.Items.Clear();//使得设备号重新开始
                     ComboBox_left.Items.Clear();//使得设备号重新开始
+                    lock (htClient)
                     foreach (DictionaryEntry de1 in htClient)
                     {
                         DataItem dataItemTemp = (DataItem)de1.Value;
@@ -1256,6 +1279,7 @@ namespace SenSor_App
                         ComboBox_left.Items.Add(b);
                         aa++;
                     }
+                    lock (htClient)
                     foreach (DictionaryEntry de1 in htClient)
                     {
                         DataItem dataItemTemp = (DataItem)de1.Value;
