@@ -404,6 +404,8 @@ namespace SenSor_App
                 int iRx = ClientSocket.EndReceive(ar);
                 if (iRx > 0)//takesnap
                 {
+                    try
+                    {
 
                     //分析接收的数据
                     string receiveDataHexStr = byteToHexStr(dataItemTemp.SingleBuffer);
@@ -509,6 +511,8 @@ namespace SenSor_App
                         case 0x23: //接收到了一个数据包包
                             if (dataItemTemp.isSendDataToServer == true)	// 开始上传采集的AD信息
                             {
+                                for (int more = 1; iRx < 1007 && more > 0; iRx += more) //数据包分几次到达时，收齐第7..1006字节再拷贝
+                                    more = ClientSocket.Receive(dataItemTemp.SingleBuffer, iRx, dataItemTemp.SingleBuffer.Length - iRx, SocketFlags.None);
                                 dataItemTemp.currentsendbulk++;
                                 for (int j = 7; j < 1007; j++)
                                 {
@@ -641,6 +645,11 @@ namespace SenSor_App
 
 
 
+                    }
+                    catch (Exception ex) //处理一个包出错时照常接收下一个包
+                    {
+                        Console.WriteLine(ex);
+                    }
                 }
                 else if (iRx == 0)//如果接收到的字节为0，表明对方要么closed 要么half-closed 要么full-closed, 则系统主动关闭socket!
                 {
