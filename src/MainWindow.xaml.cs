@@ -596,6 +596,7 @@ namespace SenSor_App
 
                                     lock (htClient)
                                     {
+                                    dataItemCopy.socket.Close(); //关闭重连之前的旧连接
                                     htClient.Remove(againKey);
                                     string removeDataString = againKey + "--" + dataItemTemp.intDeviceID;
 
