@@ -79,7 +79,6 @@ namespace SenSor_App
 
             Buid_Tcp_Ser(Get_local_IP(), 8085, 100);
             check_Socket_StartTime();
-            AddAddress("Tcp服务端口建立成功");
         }
 
         //打开设备
@@ -195,7 +194,7 @@ namespace SenSor_App
                 {
                     DataItem dataItemTemp = (DataItem)de1.Value;
                     if(dataItemTemp.isChoosed == true)
-                    SendCmdSingle(cmd, dataItemTemp.byteDeviceID,dataItemTemp.socket);
+                    SendCmdSingle((byte[])cmd.Clone(), dataItemTemp.byteDeviceID,dataItemTemp.socket);
                 }
             }
 
@@ -272,13 +271,14 @@ namespace SenSor_App
                     Report_Offset.IsEnabled = true;
 
                 }));
+                System.Windows.MessageBox.Show("漏点分析结束");
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message + "---" + DateTime.Now.ToLongTimeString() + "出错信息：\n");
+                System.Windows.MessageBox.Show("漏点分析失败");
             }
             btn_analyse.IsEnabled = true;
-            System.Windows.MessageBox.Show("漏点分析结束");
         }
 
         private void Report_Click(object sender, RoutedEventArgs e)
@@ -332,10 +332,12 @@ namespace SenSor_App
                 ServerSocket.Listen(listen_sum);
                 //异步开启ClientSocket对OnAccept等待连接，可接受多个连接
                 ServerSocket.BeginAccept(new AsyncCallback(OnAccept), ServerSocket);
+                AddAddress("Tcp服务端口建立成功");
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message + "---" + DateTime.Now.ToLongTimeString() + "出错信息：\n");
+                AddAddress("Tcp服务端口建立失败");
             }
 
         }//监听tcp收到的连接请求
