@@ -56,7 +56,7 @@ namespace SenSor_App
            ComboBox_right.IsEnabled = false;
            ComboBox_left.IsEnabled = false;
             DispatcherTimer listentimerdis = new DispatcherTimer();
-            listentimerdis.Tick += new EventHandler(check_stauts);
+            listentimerdis.Tick += new EventHandler(check_status);
             listentimerdis.Interval = TimeSpan.FromSeconds(3d);
             listentimerdis.Start(); 
 
@@ -77,7 +77,7 @@ namespace SenSor_App
             pro_model.Cap_text = "立即采样";
 
 
-            Buid_Tcp_Ser(Get_local_IP(), 8085, 100);
+            Build_Tcp_Server(Get_local_IP(), 8085, 100);
             check_Socket_StartTime();
         }
 
@@ -98,12 +98,12 @@ namespace SenSor_App
 
            sum1 = 0;
           DispatcherTimer enablebtn = new DispatcherTimer();
-          enablebtn.Tick += new EventHandler(end_able_Open_Server);
+          enablebtn.Tick += new EventHandler(enable_Open_Server);
           enablebtn.Interval = TimeSpan.FromSeconds(1d);
           enablebtn.Start(); 
        }
         //Open server button 的响应函数
-        private void end_able_Open_Server(object sender, EventArgs e)
+        private void enable_Open_Server(object sender, EventArgs e)
         {
             try
             {
@@ -117,7 +117,7 @@ namespace SenSor_App
 
                     DispatcherTimer timer = (DispatcherTimer)sender;
                     timer.Stop();
-                    timer.Tick -= new EventHandler(end_able_Open_Server);
+                    timer.Tick -= new EventHandler(enable_Open_Server);
                     ListBox_ID.Items.Clear();//使得设备号重新开始
                     char aa = 'A';
                     lock (htClient)
@@ -309,8 +309,8 @@ namespace SenSor_App
                 {
                     if (ip_hostaddr.AddressList[i].AddressFamily.ToString() == "InterNetwork")
                     {
-                        string loalIP = ip_hostaddr.AddressList[i].ToString();
-                        return loalIP;
+                        string localIP = ip_hostaddr.AddressList[i].ToString();
+                        return localIP;
                     }
                 }
                 return "NOIP";
@@ -322,7 +322,7 @@ namespace SenSor_App
             }
 
         }//获得本机的IP
-        public void Buid_Tcp_Ser(String IP, int Port, Int16 listen_sum)
+        public void Build_Tcp_Server(String IP, int Port, Int16 listen_sum)
         {
             try
             {
@@ -436,8 +436,8 @@ namespace SenSor_App
                                     dataItemTemp.datalength = 0;
                                     dataItemTemp.currentsendbulk = 0;
                                     receiveDataString = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "硬件" + clientAddr + "设备号--" + dataItemTemp.intDeviceID + "--AD采样结束\n";
-                                   Add_cap_staus(System.DateTime.Now.ToString( "hh:mm:ss")  + ","+ dataItemTemp.intDeviceID + "号传感器");
-                                   Add_cap_staus("采样结束，请等待大约3分钟的数据上传");
+                                   Add_cap_status(System.DateTime.Now.ToString( "hh:mm:ss")  + ","+ dataItemTemp.intDeviceID + "号传感器");
+                                   Add_cap_status("采样结束，请等待大约3分钟的数据上传");
                                 }
 
                             Console.WriteLine(receiveDataString);
@@ -455,16 +455,16 @@ namespace SenSor_App
 
                                     Console.WriteLine(receiveDataString);
                                     dataItemTemp.cap_start = true;
-                                    Add_cap_staus(System.DateTime.Now.ToString("hh:mm:ss") + "," + dataItemTemp.intDeviceID + "号传感器");
-                                    Add_cap_staus("采样开始，请等待5分钟的采样过程");
+                                    Add_cap_status(System.DateTime.Now.ToString("hh:mm:ss") + "," + dataItemTemp.intDeviceID + "号传感器");
+                                    Add_cap_status("采样开始，请等待5分钟的采样过程");
                                 }
 
                                 if (read_cap_gps == "1")
                                 {
                                     string hour = ConfigurationManager.AppSettings["hours"];
                                     string second = ConfigurationManager.AppSettings["minutes"];
-                                    Add_cap_staus(System.DateTime.Now.ToString("hh:mm:ss") + "," + dataItemTemp.intDeviceID + "号传感器");
-                                    Add_cap_staus("将在" + hour + ":" + second + "开始采样");
+                                    Add_cap_status(System.DateTime.Now.ToString("hh:mm:ss") + "," + dataItemTemp.intDeviceID + "号传感器");
+                                    Add_cap_status("将在" + hour + ":" + second + "开始采样");
                                 }
                             }
                             break;
@@ -533,8 +533,8 @@ namespace SenSor_App
                                         + dataItemTemp.intDeviceID + "--数据上传完毕\n";
                                    
                                     Console.WriteLine(receiveDataString);
-                                    Add_cap_staus(System.DateTime.Now.ToString("hh:mm:ss") + "," + dataItemTemp.intDeviceID + "号传感器数据上传完毕");
-                                    if (chek_cap_end() >= 2)
+                                    Add_cap_status(System.DateTime.Now.ToString("hh:mm:ss") + "," + dataItemTemp.intDeviceID + "号传感器数据上传完毕");
+                                    if (count_upload_end() >= 2)
                                     {
                                         this.Dispatcher.BeginInvoke((Action)(() =>
                                         {
@@ -897,7 +897,7 @@ namespace SenSor_App
                     ListBox_ID.Items.Add(msg);
                 }));
         }
-        private void Add_cap_staus(string msg) 
+        private void Add_cap_status(string msg) 
         {
             this.Dispatcher.BeginInvoke((Action)(() =>
             {
@@ -910,7 +910,7 @@ namespace SenSor_App
         /// <summary>
         /// 在采集过程中动态显示采集和采样进度条
         /// </summary>
-        private void Ckeck_cap()
+        private void Check_cap()
         {
             lock (htClient)
             foreach (DictionaryEntry de in htClient)
@@ -931,7 +931,7 @@ namespace SenSor_App
         
         }
 
-        private void Ckeck_cap_end()
+        private void Check_cap_end()
         {
             lock (htClient)
             foreach (DictionaryEntry de in htClient)
@@ -951,8 +951,8 @@ namespace SenSor_App
             }));
         }
 
-        //检查设备是否采集结束
-       private int chek_cap_end()
+        //数据上传结束的选中设备个数
+       private int count_upload_end()
        {
            int ii = 0;
            lock (htClient)
@@ -967,7 +967,7 @@ namespace SenSor_App
            return ii;
        }
 
-       private int chek_sensor_sum()
+       private int count_sensor_sum()
        {
            int ii = 0;
            lock (htClient)
@@ -1059,7 +1059,7 @@ namespace SenSor_App
             byte[] close_cmd = new byte[] { 0x01 };
             string[] close_str = new string[10];
 
-            int chenck_key = 0;
+            int close_sum = 0;
             lock (htClient)
             foreach (DictionaryEntry de in htClient)
             {
@@ -1071,15 +1071,15 @@ namespace SenSor_App
                 catch (Exception ex)
                 {
                     dataItemTemp.socket.Close();
-                    Add_cap_staus(dataItemTemp.intDeviceID + "已经掉线，请重新搜索设备");
-                    close_str[chenck_key] = dataItemTemp.strAddress;
-                    chenck_key = chenck_key + 1;
+                    Add_cap_status(dataItemTemp.intDeviceID + "已经掉线，请重新搜索设备");
+                    close_str[close_sum] = dataItemTemp.strAddress;
+                    close_sum = close_sum + 1;
                     Console.WriteLine(ex);
                 }
           
             }
             lock (htClient)
-            for (int i = 0; i < chenck_key; i++)
+            for (int i = 0; i < close_sum; i++)
                htClient.Remove(close_str[i]);
 
             this.Dispatcher.BeginInvoke((Action)(() =>
@@ -1098,7 +1098,7 @@ namespace SenSor_App
 
         }
 
-        private void check_stauts(object sender, EventArgs e)
+        private void check_status(object sender, EventArgs e)
         {
             Byte cap_zhuangtai = 0;
             Byte ToServer_zhuangtai = 0;
@@ -1121,12 +1121,12 @@ namespace SenSor_App
             }
             if(cap_zhuangtai>1)
                   {
-                      Ckeck_cap();
+                      Check_cap();
                       ComboBox_left.IsEnabled = false;
                       ComboBox_right.IsEnabled = false;
                   }
             if (ToServer_zhuangtai > 1)
-                Ckeck_cap_end(); 
+                Check_cap_end(); 
             
         }
 
