@@ -33,8 +33,8 @@ namespace SenSor_App
         double[] B_data = new double[300000];
         double[] result;
         Hashtable htClient = new Hashtable();
-        private int sum = 0;
-        private int sum1;
+        private int progress = 0;
+        private int search_seconds;
 
         Socket ServerSocket;   
         const int g_datafulllength = 600000;//数据字节长度
@@ -55,10 +55,10 @@ namespace SenSor_App
            Report_Offset.IsEnabled = false;
            ComboBox_right.IsEnabled = false;
            ComboBox_left.IsEnabled = false;
-            DispatcherTimer listentimerdis = new DispatcherTimer();
-            listentimerdis.Tick += new EventHandler(check_status);
-            listentimerdis.Interval = TimeSpan.FromSeconds(3d);
-            listentimerdis.Start(); 
+            DispatcherTimer statustimerdis = new DispatcherTimer();
+            statustimerdis.Tick += new EventHandler(check_status);
+            statustimerdis.Interval = TimeSpan.FromSeconds(3d);
+            statustimerdis.Start(); 
 
             // 这里是 WPF 中 属性绑定的 重要思想 也是 WPF 与 winForm 在这一点上的 区别；
             // 注意，绑定方式，是绑定的 视图模型类；
@@ -96,7 +96,7 @@ namespace SenSor_App
             ADDABtimerdis.Interval = TimeSpan.FromSeconds(60d);
             ADDABtimerdis.Start(); 
 
-           sum1 = 0;
+           search_seconds = 0;
           DispatcherTimer enablebtn = new DispatcherTimer();
           enablebtn.Tick += new EventHandler(enable_Open_Server);
           enablebtn.Interval = TimeSpan.FromSeconds(1d);
@@ -107,19 +107,19 @@ namespace SenSor_App
         {
             try
             {
-                sum1++;
-                if (sum1 >= 50)
+                search_seconds++;
+                if (search_seconds >= 50)
                 {
                     cap_btn.IsEnabled = true;
                     btn_analyse.IsEnabled = true;
                     Open_Server.Content = "查找设备";
-                    sum1 = 0;
+                    search_seconds = 0;
 
                     DispatcherTimer timer = (DispatcherTimer)sender;
                     timer.Stop();
                     timer.Tick -= new EventHandler(enable_Open_Server);
                     ListBox_ID.Items.Clear();//使得设备号重新开始
-                    char aa = 'A';
+                    char letter = 'A';
                     lock (htClient)
                     foreach (DictionaryEntry de1 in htClient) //验证是否有device为0的情况出现		
                     {
@@ -127,8 +127,8 @@ namespace SenSor_App
                         
                         //如果其中含有0号设备，就剔除
                         if (dataItemTemp.intDeviceID != 0)
-                            AddAddress(aa + "探头(ID" + dataItemTemp.intDeviceID + ")");
-                        aa++;
+                            AddAddress(letter + "探头(ID" + dataItemTemp.intDeviceID + ")");
+                        letter++;
                         dataItemTemp.datalength = 0;
                         dataItemTemp.currentsendbulk = 0;
                         dataItemTemp.isSendDataToServer = false;
@@ -139,11 +139,11 @@ namespace SenSor_App
                 }
                 else
                 {
-                    if (sum1 % 3 == 1)
+                    if (search_seconds % 3 == 1)
                         Open_Server.Content = "正在搜索.";
-                    if (sum1 % 3 == 2)
+                    if (search_seconds % 3 == 2)
                         Open_Server.Content = "正在搜索..";
-                    if (sum1 % 3 == 0)
+                    if (search_seconds % 3 == 0)
                         Open_Server.Content = "正在搜索...";
                 }
 
@@ -181,9 +181,9 @@ namespace SenSor_App
              if (read_cap == "1")
              {
                  string hour = ConfigurationManager.AppSettings["hours"];
-                 string second =  ConfigurationManager.AppSettings["minutes"];
+                 string minute =  ConfigurationManager.AppSettings["minutes"];
                  cmd[9] = Convert.ToByte(hour);
-                 cmd[10] = Convert.ToByte(second);
+                 cmd[10] = Convert.ToByte(minute);
              }
              
          
@@ -462,9 +462,9 @@ namespace SenSor_App
                                 if (read_cap_gps == "1")
                                 {
                                     string hour = ConfigurationManager.AppSettings["hours"];
-                                    string second = ConfigurationManager.AppSettings["minutes"];
+                                    string minute = ConfigurationManager.AppSettings["minutes"];
                                     Add_cap_status(System.DateTime.Now.ToString("hh:mm:ss") + "," + dataItemTemp.intDeviceID + "号传感器");
-                                    Add_cap_status("将在" + hour + ":" + second + "开始采样");
+                                    Add_cap_status("将在" + hour + ":" + minute + "开始采样");
                                 }
                             }
                             break;
@@ -921,7 +921,7 @@ namespace SenSor_App
 
             this.Dispatcher.BeginInvoke((Action)(() =>
              {
-                 sum = 0;
+                 progress = 0;
                  cap_btn.IsEnabled = false;
                 DispatcherTimer progressbardis = new DispatcherTimer();
                 progressbardis.Tick += new EventHandler(ProgressBar_show);
@@ -1002,14 +1002,14 @@ namespace SenSor_App
 
         private void ProgressBar_show(object sender, EventArgs e)
        {
-           sum++;
+           progress++;
            this.Dispatcher.BeginInvoke((Action)(() =>
            {
-                 pro_model.Cap_text = "采样"+sum+".0%";
-                 if (sum == 95)
+                 pro_model.Cap_text = "采样"+progress+".0%";
+                 if (progress == 95)
                  {
 
-                     sum = 0;
+                     progress = 0;
                      DispatcherTimer timer = (DispatcherTimer)sender;
                      timer.Stop();
                      timer.Tick -= new EventHandler(ProgressBar_show);
@@ -1022,14 +1022,14 @@ namespace SenSor_App
         private void getdata_show(object sender, EventArgs e)
         {
 
-            sum++;
+            progress++;
             this.Dispatcher.BeginInvoke((Action)(() =>
             {
-                pro_model.Cap_text = "上传" + sum + ".0%";
-                if (sum == 95)
+                pro_model.Cap_text = "上传" + progress + ".0%";
+                if (progress == 95)
                 {
 
-                    sum = 0;
+                    progress = 0;
                     DispatcherTimer timer = (DispatcherTimer)sender;
                     timer.Stop();
                     timer.Tick -= new EventHandler(getdata_show);
@@ -1085,14 +1085,14 @@ namespace SenSor_App
             this.Dispatcher.BeginInvoke((Action)(() =>
             {
                 ListBox_ID.Items.Clear();//使得设备号重新开始
-                char aa = 'A';
+                char letter = 'A';
                 lock (htClient)
                 foreach (DictionaryEntry de1 in htClient) //验证是否有device为0的情况出现		
                 {
                     DataItem dataItemTemp = (DataItem)de1.Value;
                     if (dataItemTemp.intDeviceID != 0)
-                        AddAddress(aa + "探头(ID" + dataItemTemp.intDeviceID + ")");
-                    aa++;
+                        AddAddress(letter + "探头(ID" + dataItemTemp.intDeviceID + ")");
+                    letter++;
                 }
             }));      
 
@@ -1135,7 +1135,7 @@ namespace SenSor_App
                   ComboBox comboBox = (ComboBox)sender;
 
                   comboBox.Items.Clear();//使得设备号重新开始
-                  char aa = 'A';
+                  char letter = 'A';
 
                   
                 
@@ -1143,16 +1143,16 @@ namespace SenSor_App
             foreach (DictionaryEntry de1 in htClient) //验证是否有device为0的情况出现		
                   {
                       ComboBoxItem now=new ComboBoxItem();
-                      now.Content = aa++;
+                      now.Content = letter++;
                       comboBox.Items.Add(now);
                   }
           }
         private void sele(object sender, SelectionChangedEventArgs e)
         {
-            DispatcherTimer listentimerdis = new DispatcherTimer();
-            listentimerdis.Tick += new EventHandler(check_ComboBox_left);
-            listentimerdis.Interval = TimeSpan.FromSeconds(2d);
-            listentimerdis.Start();
+            DispatcherTimer comboboxtimerdis = new DispatcherTimer();
+            comboboxtimerdis.Tick += new EventHandler(check_ComboBox_left);
+            comboboxtimerdis.Interval = TimeSpan.FromSeconds(2d);
+            comboboxtimerdis.Start();
 
         }
         private void check_ComboBox_left(object sender, EventArgs e)
@@ -1223,10 +1223,10 @@ namespace SenSor_App
                  
               }
   
-            DispatcherTimer listentimerdise = new DispatcherTimer();
-            listentimerdise.Tick += new EventHandler(check_ComboBox);
-            listentimerdise.Interval = TimeSpan.FromSeconds(2d);
-            listentimerdise.Start();
+            DispatcherTimer choosetimerdis = new DispatcherTimer();
+            choosetimerdis.Tick += new EventHandler(check_ComboBox);
+            choosetimerdis.Interval = TimeSpan.FromSeconds(2d);
+            choosetimerdis.Start();
             }
             catch
             {
@@ -1272,8 +1272,8 @@ namespace SenSor_App
 
         private void Add_AB(object sender, EventArgs e)
         {
-                Byte sum = 0;
-                    char aa = 'A';
+                Byte count = 0;
+                    char letter = 'A';
                     
                     ComboBox_right.IsEnabled = true;
                     ComboBox_left.IsEnabled = true;
@@ -1285,28 +1285,28 @@ namespace SenSor_App
                         DataItem dataItemTemp = (DataItem)de1.Value;
                         ComboBoxItem a = new ComboBoxItem();
                         ComboBoxItem b = new ComboBoxItem();
-                        a.Content = aa;
-                        b.Content = aa;
+                        a.Content = letter;
+                        b.Content = letter;
                         ComboBox_right.Items.Add(a);
                         ComboBox_left.Items.Add(b);
-                        aa++;
+                        letter++;
                     }
                     lock (htClient)
                     foreach (DictionaryEntry de1 in htClient)
                     {
                         DataItem dataItemTemp = (DataItem)de1.Value;
-                        sum = (Byte)(sum + 1);
-                        if (sum == 2)
+                        count = (Byte)(count + 1);
+                        if (count == 2)
                         {
                             ComboBox_right.SelectedIndex = 1;
                             break;
                         }
-                        else if (sum == 1)
+                        else if (count == 1)
                         {
                            ComboBox_left.SelectedIndex = 0;
                         }
                     }
-                    if (sum > 1)
+                    if (count > 1)
                     {
                         DispatcherTimer timer = (DispatcherTimer)sender;
                         timer.Stop();
