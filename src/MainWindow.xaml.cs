@@ -207,10 +207,7 @@ namespace SenSor_App
         {
             btn_analyse.IsEnabled = false;
             int[] DeviceID_array = new int[100];
-            byte[] temp1 = new byte[600000]; //存放A和B数据		
-            byte[] temp2 = new byte[600000];
             
-
             try
             {       //重新排列数据，排序方式按照设备id递增方式
                     int j = 0;
@@ -554,7 +551,7 @@ namespace SenSor_App
 
                                 for (int j = 368, p = 0; j <= 373; j++, p++)
                                 {
-                                    dataItemTemp.byteTimeStamp[p] = (Byte)(Convert.ToInt32(dataItemTemp.SingleBuffer[j]) - '0');
+                                    dataItemTemp.byteTimeStamp[p] = (Byte)(dataItemTemp.SingleBuffer[j] - '0');
                                 }
 
                                 receiveDataString = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "硬件" + dataItemTemp.strAddress + "设备号--"
@@ -600,11 +597,9 @@ namespace SenSor_App
                                     {
                                     dataItemCopy.socket.Close(); //关闭重连之前的旧连接
                                     htClient.Remove(againKey);
-                                    string removeDataString = againKey + "--" + dataItemTemp.intDeviceID;
 
                                     htClient[clientAddr] = dataItemTemp; //替换掉re connect 之前的内容
                                     }
-                                    string addDataString = clientAddr + "--" + dataItemTemp.intDeviceID;
 
                                 }
                                 else//如果以前没有ID号码，就表明包含了一个新的传感器
@@ -751,12 +746,9 @@ namespace SenSor_App
            cmd[5] = id[2];
            cmd[6] = id[3];
 
-           string judgerAgeHexStr = byteToHexStr(id);
-
            try
            {
                deviceSocket.BeginSend(cmd, 0, cmd.Length, SocketFlags.None, new AsyncCallback(OnSend), deviceSocket);
-               string currentTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
            }
 
            catch (Exception ex)
@@ -832,11 +824,9 @@ namespace SenSor_App
        private byte[] SetADcmd(int bulkCount)
        {
            byte[] bytes = cmdItem.CmdADPacket;
-           byte[] countde = new byte[2];
-           countde = intToBytes(bulkCount);
-           bytes[11] = countde[0];
-           bytes[12] = countde[1];
-           string strBytes = byteToHexStr(bytes);
+           byte[] countBytes = intToBytes(bulkCount);
+           bytes[11] = countBytes[0];
+           bytes[12] = countBytes[1];
 
            return bytes;
        }
@@ -1108,12 +1098,12 @@ namespace SenSor_App
                 DataItem dataItemTemp = (DataItem)de1.Value;
                 if (dataItemTemp.cap_start == true)
                 {
-                    cap_zhuangtai = (Byte)(cap_zhuangtai + 1);
+                    cap_zhuangtai++;
 
                 }
                 if (dataItemTemp.ToServer == true)
                 {
-                    ToServer_zhuangtai = (Byte)(ToServer_zhuangtai + 1);
+                    ToServer_zhuangtai++;
 
                 }
 
@@ -1295,7 +1285,7 @@ namespace SenSor_App
                     foreach (DictionaryEntry de1 in htClient)
                     {
                         DataItem dataItemTemp = (DataItem)de1.Value;
-                        count = (Byte)(count + 1);
+                        count++;
                         if (count == 2)
                         {
                             ComboBox_right.SelectedIndex = 1;
